@@ -1,3 +1,4 @@
+using Paessler = Lordalix;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -453,6 +454,11 @@ namespace ExchangeSensorPS
 
         public static void DebugParsePObjecttoFile(Collection<PSObject> result, string filename)
         {
+            var fileLogger = new Paessler.Logging.Logger(filename, true);
+            foreach (PSObject obj in result)
+            {
+                Utils.LogPSObject(fileLogger, obj);
+            }
         }
 
         public static void ConnectToExchange()
