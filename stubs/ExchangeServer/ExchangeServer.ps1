@@ -7,7 +7,7 @@ if ($env:EXCHANGE_DATA) { . $env:EXCHANGE_DATA } else { . "$PSScriptRoot/exchang
 # the objects of a server given by Name or Fqdn
 function Select-OnServer($Objects, [string]$Server)
 {
-    $names = @($Servers | Where-Object { $_.Name -eq $Server -or $_.Fqdn -eq $Server } | ForEach-Object { $_.Name })
+    $names = @(Get-ExchangeServer $Server | ForEach-Object { $_.Name })
     $Objects | Where-Object { $names -contains $_.Server }
 }
 
