@@ -662,7 +662,7 @@ namespace ExchangeSensorPS
                                     break;
                                 case "contentindexerrormessage":
                                     string message = (string)toParse[val];
-                                    if (message.Length > 0)
+                                    if (!string.IsNullOrEmpty(message))
                                     {
                                         ResultOutput.Text = $"Content Index Error Message: " + message;
                                     }
